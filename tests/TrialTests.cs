@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using Microsoft.Win32;
-using Trial;
 using Xunit;
 
 namespace Trial.Tests
@@ -21,11 +20,7 @@ namespace Trial.Tests
         public void Dispose()
         {
             Registry.LocalMachine.DeleteSubKeyTree(@"Software\Contoso", false);
-            if (File.Exists(MarkerPath))
-            {
-                File.SetAttributes(MarkerPath, FileAttributes.Normal);
-                File.Delete(MarkerPath);
-            }
+            File.Delete(MarkerPath);
         }
 
         static string Run(params string[] args)
@@ -90,7 +85,6 @@ namespace Trial.Tests
         public void SecondRunRecreatesMarkerButKeepsEndDate()
         {
             Run("Contoso", "Widget", "30");
-            File.SetAttributes(MarkerPath, FileAttributes.Normal);
             File.Delete(MarkerPath);
 
             Run("Contoso", "Widget", "10");
